@@ -1,0 +1,11 @@
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        // Runs before any form is created; visual styles and the text rendering default must be
+        // set before the first window exists.
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}
