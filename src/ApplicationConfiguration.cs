@@ -6,6 +6,8 @@ internal static class ApplicationConfiguration
         // set before the first window exists.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }

@@ -20,3 +20,13 @@ internal sealed record BundleManifest(
     int FormatVersion,
     string ProductVersion,
     List<BundlePayloadEntry> Payloads);
+
+/// <summary>
+/// Ready is true when the RDP service answered as running; after a repair RestartRequired is true
+/// and the service is left for the restart to load.
+/// </summary>
+internal sealed record NativeRdpResult(
+    bool Ready,
+    bool RestartRequired,
+    string WindowsEdition,
+    string BackupPath);

@@ -1,0 +1,11 @@
+using Valvatro.Rede.Bundle;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        ApplicationConfiguration.Initialize();
+        Application.Run(new BundleForm());
+    }
+}
