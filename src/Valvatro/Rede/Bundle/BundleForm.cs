@@ -155,7 +155,7 @@ internal sealed class BundleForm : Form
 
     private static CheckBox CreateOption(string title, string description, int top)
     {
-        var checkBox = new CheckBox
+        return new CheckBox
         {
             Text = $"{title}\r\n{description}",
             Checked = true,
@@ -166,8 +166,6 @@ internal sealed class BundleForm : Form
             Size = new Size(510, 52),
             Padding = new Padding(4, 0, 0, 0),
         };
-
-        return checkBox;
     }
 
     private async Task RunSelectedAsync()
