@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Valvatro.Rede.Bundle;
 
 /// <summary>
